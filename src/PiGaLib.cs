@@ -9,7 +9,7 @@ using System.Runtime;
 
 namespace MML2P6FMDRV
 {
-  class PiGaLib
+  public class PiGaLib
   {
     public PiGaLib()
     {
