@@ -98,8 +98,8 @@ namespace MML2P6FMDRV
           head = PiGaLib.MSXTapeHeader.Length;
         }
 
-        // Throws if dat is empty, or if dat is nothing but the tape header.
-        byte hediv = dat[head];
+        // Empty input, or input that is nothing but the tape header, has no marker byte.
+        int hediv = (head < dat.Length) ? dat[head] : -1;
         for (int i = head; (i < head + 10) && (i < dat.Length); i++)
         {
           if (dat[i] != hediv)
@@ -151,7 +151,7 @@ namespace MML2P6FMDRV
 
         // Leader and trailer periods are always generated at 1200 or above, so they use samp2
         // rather than samp1.
-        UInt32 WD2 = size + (blank + hmark + lastpi) * samp2;
+        UInt32 WD2 = size + (blank + hmark + lastpi + smarkblank) * samp2;
 
         // The RIFF size is the file length minus 8, which is 36 header bytes after the size field
         // plus the data.
@@ -233,13 +233,16 @@ namespace MML2P6FMDRV
         bool basicdat = false;
         var headerpass = true;
         var serchzero = 0;
-        for (int i = 0, j = 0; i < src_file.Length; i++, j++)
+        int j = 0;
+        for (int i = 0; i < src_file.Length; i++, j++)
         {
-          // An emulator tape header found anywhere in the data is skipped, not copied. This leaves
-          // j behind i, so newdat ends with zero bytes that are still written as data.
+          // An emulator tape header found anywhere in the data is skipped, not copied, and newdat
+          // is cut to the bytes copied after the loop.
           if (checkMSXTapeHeader(src_file, i))
           {
-            i += PiGaLib.MSXTapeHeader.Length;
+            i += PiGaLib.MSXTapeHeader.Length - 1;
+            j--;
+            continue;
           }
           newdat[j] = src_file[i];
           if (!raw_data)
@@ -260,7 +263,7 @@ namespace MML2P6FMDRV
                   basicdat = true;
                   headerpass = false;
                   // ヘッダーのサイズを修正して、読み込んだバッファの数も修正する
-                  var nm = (smark + smarkblank) * samp2;
+                  var nm = smark * samp2;
                   WD2 += (UInt32)nm;
 
                   rifflen = WD2 + 36;
@@ -281,6 +284,14 @@ namespace MML2P6FMDRV
             serchzero = 0;
             headerpass = false;
           }
+        }
+        // Skipped tape headers leave fewer bytes than were counted, so both size fields shrink.
+        Array.Resize(ref newdat, j);
+        WD2 -= samp1 * (9 + opt_setting.sbit) * (WD - (UInt32)j);
+        for (int k = 0; k < 4; k++)
+        {
+          wavbin[4 + k] = (byte)(((WD2 + 36) >> (8 * k)) & 0xff);
+          wavbin[40 + k] = (byte)((WD2 >> (8 * k)) & 0xff);
         }
         datawrite(newdat, ref wavbin, basicdat, smarkblank, smark, opt_setting);  // 15byte目
 

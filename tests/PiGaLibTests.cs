@@ -92,6 +92,10 @@ namespace PiGaLibTests
       Assert.Equal(Header + 3 * Byte + Leader + Trailer, wav.Length);
       Assert.Equal(19200, BitConverter.ToInt32(wav, 24));
       Assert.Equal(0x42, ByteAt(wav, Header + Leader + Byte));
+
+      // A file that is only the tape header has no data, but still gets leader and trailer.
+      Assert.True(PiGaLib.P6toWav.BinToWav(Source(TapeHeader), At("b.wav"), 0, -1));
+      Assert.Equal(Header + Leader + Trailer, Wav("b.wav").Length);
     }
 
     [Fact]
@@ -117,6 +121,12 @@ namespace PiGaLibTests
       var wav = Wav("a.wav");
       Assert.Equal(Header + OptLeader + 2 * OptByte + OptTrailer, wav.Length);
       Assert.Equal(0x42, ByteAt(wav, Header + OptLeader + OptByte));
+
+      // The blank after the trailer is counted in the size fields, with or without a BASIC header.
+      var opt = Opt();
+      opt.smarkblank = 0.25f;
+      Assert.True(PiGaLib.P6toWav.makewav(new byte[] { 0x41, 0x42 }, At("b.wav"), false, opt));
+      Assert.Equal(Header + OptLeader + 2 * OptByte + OptTrailer + OptGap, Wav("b.wav").Length);
     }
 
     [Fact]
@@ -145,6 +155,11 @@ namespace PiGaLibTests
       var wav = Wav("a.wav");
       Assert.Equal(0x41, ByteAt(wav, Header + OptLeader));
       Assert.Equal(0x42, ByteAt(wav, Header + OptLeader + OptByte));
+      Assert.Equal(Header + OptLeader + 2 * OptByte + OptTrailer, wav.Length);
+
+      // A tape header at the very end is skipped as well.
+      Assert.True(PiGaLib.P6toWav.makewav(dat.Take(1).Concat(TapeHeader).ToArray(), At("b.wav"), true, Opt()));
+      Assert.Equal(Header + OptLeader + OptByte + OptTrailer, Wav("b.wav").Length);
     }
 
     [Fact]
@@ -158,6 +173,7 @@ namespace PiGaLibTests
       Assert.Equal(0xd0, PiGaLib.P6toWav.checkHeader(marked));
       marked[17] = 0xd3;
       Assert.Equal(-1, PiGaLib.P6toWav.checkHeader(marked));
+      Assert.Equal(-1, PiGaLib.P6toWav.checkHeader(new byte[0]));
     }
 
     [Fact]
