@@ -23,7 +23,7 @@ namespace MML2P6FMDRV
         string fname,
         string wavname,
         int startOfs,
-        int lenGth,
+        int length,
         uint setBps = 1200)
       {
         var custom_opt = new CustomOpt()
@@ -50,14 +50,14 @@ namespace MML2P6FMDRV
         var src_file = File.ReadAllBytes(fname);
 
         // A negative length means everything from startOfs to the end of the file.
-        if (lenGth < 0)
+        if (length < 0)
         {
-          lenGth = src_file.Length - startOfs;
+          length = src_file.Length - startOfs;
         }
 
-        Byte[] result = new Byte[lenGth];
+        Byte[] result = new Byte[length];
 
-        Array.Copy(src_file, startOfs, result, 0, lenGth);
+        Array.Copy(src_file, startOfs, result, 0, length);
 
         // The return value is discarded, so a header that is not 0xd3 has no effect on the output.
         if (checkHeader(result) != 0xd3)
