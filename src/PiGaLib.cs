@@ -99,17 +99,17 @@ namespace MML2P6FMDRV
         }
 
         // Empty input, or input that is nothing but the tape header, has no marker byte.
-        int hediv = (head < dat.Length) ? dat[head] : -1;
+        int marker = (head < dat.Length) ? dat[head] : -1;
         for (int i = head; (i < head + 10) && (i < dat.Length); i++)
         {
-          if (dat[i] != hediv)
+          if (dat[i] != marker)
           {
             return -1;
           }
         }
         // Returns the repeated marker byte, or -1 when the first ten bytes differ. Shorter input
         // is judged on the bytes it has.
-        return hediv;
+        return marker;
       }
 
       public static bool makewav(byte[] src_file, string wav_file, bool raw_data, CustomOpt opt_setting)
@@ -232,7 +232,7 @@ namespace MML2P6FMDRV
         byte[] newdat = new byte[src_file.Length];
         bool basicdat = false;
         var headerpass = true;
-        var serchzero = 0;
+        var markerCount = 0;
         int j = 0;
         for (int i = 0; i < src_file.Length; i++, j++)
         {
@@ -255,8 +255,8 @@ namespace MML2P6FMDRV
               // for good.
               if (newdat[j] == 0xd3 || newdat[j] == 0xd0 || newdat[j] == 0xea)
               {
-                serchzero++;
-                if (serchzero >= 10)
+                markerCount++;
+                if (markerCount >= 10)
                 {
                   // A BASIC header adds a mark gap after the header, so both size fields are
                   // rewritten to include it.
@@ -281,7 +281,7 @@ namespace MML2P6FMDRV
                 continue;
               }
             }
-            serchzero = 0;
+            markerCount = 0;
             headerpass = false;
           }
         }
@@ -396,10 +396,10 @@ namespace MML2P6FMDRV
           piga(0, ref wavbin, true, opt_setting);
 
           // 8bit
-          int kex = (int)databin[n];
+          int value = (int)databin[n];
           for (int i = 1; i <= 128; i *= 2)
           {
-            if ((kex & i) != 0)
+            if ((value & i) != 0)
             {
               piga(1, ref wavbin, true, opt_setting);
             }
