@@ -143,11 +143,11 @@ namespace MML2P6FMDRV
         // Each byte takes one start bit, eight data bits and sbit stop bits. At 1200 bps with sbit
         // 3 that is 16 samples times 12 bits, or 192 samples per byte.
         UInt32 size = samp1 * (9 + opt_setting.sbit) * WD;
-        UInt32 blank = (UInt32)(opt_setting.blank * (float)baud);
-        UInt32 hmark = (UInt32)(opt_setting.hmark * (float)baud);
-        UInt32 smark = (UInt32)(opt_setting.smark * (float)baud);
-        UInt32 smarkblank = (UInt32)(opt_setting.smarkblank * (float)baud);
-        UInt32 lastpi = (UInt32)(opt_setting.lastpi * (float)baud);
+        UInt32 blank = (UInt32)(opt_setting.blank * baud);
+        UInt32 hmark = (UInt32)(opt_setting.hmark * baud);
+        UInt32 smark = (UInt32)(opt_setting.smark * baud);
+        UInt32 smarkblank = (UInt32)(opt_setting.smarkblank * baud);
+        UInt32 lastpi = (UInt32)(opt_setting.lastpi * baud);
 
         // Leader and trailer periods are always generated at 1200 or above, so they use samp2
         // rather than samp1.
@@ -263,8 +263,7 @@ namespace MML2P6FMDRV
                   basicdat = true;
                   headerpass = false;
                   // ヘッダーのサイズを修正して、読み込んだバッファの数も修正する
-                  var nm = smark * samp2;
-                  WD2 += (UInt32)nm;
+                  WD2 += smark * samp2;
 
                   rifflen = WD2 + 36;
                   wavbin[4] = (byte)((rifflen) & 0xff);
@@ -310,16 +309,9 @@ namespace MML2P6FMDRV
           piga(-1, ref wavbin, false, opt_setting);
         }
 
-        byte[] wb = new byte[wavbin.Count];
-        // Copied element by element because File.WriteAllBytes takes an array, not a List.
-        for (int i = 0; i < wavbin.Count; i++)
-        {
-          wb[i] = wavbin[i];
-        }
-
         try
          {
-          System.IO.File.WriteAllBytes(wav_file, wb);
+          System.IO.File.WriteAllBytes(wav_file, wavbin.ToArray());
         }
         catch
         {
@@ -335,7 +327,7 @@ namespace MML2P6FMDRV
           dat = (byte)(255 - dat);
         }
 
-        uint nbuf = (uint)(opt_setting.rate / baud);
+        uint nbuf = opt_setting.rate / baud;
         // Each call emits a quarter of a bit period, so four calls in piga make one bit. At rate
         // 19200 and 1200 bps that is 16 samples per bit, 4 per call.
         uint bufm = nbuf / 4;
@@ -396,7 +388,7 @@ namespace MML2P6FMDRV
           piga(0, ref wavbin, true, opt_setting);
 
           // 8bit
-          int value = (int)databin[n];
+          int value = databin[n];
           for (int i = 1; i <= 128; i *= 2)
           {
             if ((value & i) != 0)
